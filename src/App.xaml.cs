@@ -2,7 +2,7 @@ using Dalvetra.Interfaces;
 using Dalvetra.Services;
 using Dalvetra.ViewModels;
 using SylaVex.Services;
-using BL.Utilities;
+using Dalvetra.Utilities;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using System;
