@@ -262,6 +262,7 @@ namespace Dalvetra.Services
                 DalvetraWebView2.CoreWebView2.SourceChanged += CoreWebView2_SourceChanged;
                 DalvetraWebView2.WebMessageReceived += WebView2WebMessagedReceived;
                 DalvetraWebView2.CoreWebView2.WindowCloseRequested += CoreWebView2_WindowCloseRequested;
+                DalvetraWebView2.CoreWebView2.IsDefaultDownloadDialogOpenChanged += CoreWebView2_IsDefaultDownloadDialogOpenChanged;
             }
         }
         public void DisposeWebView2()

@@ -55,7 +55,7 @@ namespace SylaVex.Services
         }
 
 
-        private void FontIconContent_ActualThemeChanged(FrameworkElement sender, object args)
+        public void FontIconContent_ActualThemeChanged(FrameworkElement sender, object args)
         {
             // Only Light and Dark are handled; for any other ActualTheme the existing Source is
             // kept unchanged.
@@ -76,7 +76,7 @@ namespace SylaVex.Services
         }
 
 
-        private void FontIconContent_Loaded(object sender, RoutedEventArgs e)
+        public void FontIconContent_Loaded(object sender, RoutedEventArgs e)
         {
             if ((sender as ImageIcon).ActualTheme == ElementTheme.Light)
             {
@@ -91,7 +91,7 @@ namespace SylaVex.Services
         }
 
 
-        private void RefreshImageIcon_Loaded(object sender, RoutedEventArgs e)
+        public void RefreshImageIcon_Loaded(object sender, RoutedEventArgs e)
         {
             if ((sender as ImageIcon).ActualTheme == ElementTheme.Light)
             {
@@ -104,7 +104,7 @@ namespace SylaVex.Services
                 (sender as ImageIcon).Source = img;
             }
         }
-        private void RefreshImageIcon_ActualThemeChanged(FrameworkElement sender, object args)
+        public void RefreshImageIcon_ActualThemeChanged(FrameworkElement sender, object args)
         {
             if (sender.ActualTheme == ElementTheme.Light)
             {
@@ -123,7 +123,7 @@ namespace SylaVex.Services
         /// Besides choosing the icon, this recalculates the custom title-bar regions once the Home
         /// icon is loaded and has a size.
         /// </summary>
-        private void HomeImageIcon_Loaded(object sender, RoutedEventArgs e)
+        public void HomeImageIcon_Loaded(object sender, RoutedEventArgs e)
         {
             AppWindowSrv.SetRegionsForCustomTitleBar();
 
@@ -140,7 +140,7 @@ namespace SylaVex.Services
         }
 
 
-        private void HomeImageIcon_ActualThemeChanged(FrameworkElement sender, object args)
+        public void HomeImageIcon_ActualThemeChanged(FrameworkElement sender, object args)
         {
             // Runs again on theme change, before the icon swap, so the title-bar regions are
             // recalculated whenever the theme switches.
@@ -159,7 +159,7 @@ namespace SylaVex.Services
         }
 
 
-        private void DotsImageIcon_Loaded(object sender, RoutedEventArgs e)
+        public void DotsImageIcon_Loaded(object sender, RoutedEventArgs e)
         {
             if ((sender as ImageIcon).ActualTheme == ElementTheme.Light)
             {
@@ -172,7 +172,7 @@ namespace SylaVex.Services
                 (sender as ImageIcon).Source = img;
             }
         }
-        private void DotsImageIcon_ActualThemeChanged(FrameworkElement sender, object args)
+        public void DotsImageIcon_ActualThemeChanged(FrameworkElement sender, object args)
         {
             // Unlike the other theme handlers, this one reads ActualTheme through the cast, so a
             // non-ImageIcon sender fails here, earlier.
