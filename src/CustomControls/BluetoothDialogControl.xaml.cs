@@ -1,9 +1,11 @@
 using System;
 using System.Collections.ObjectModel;
 
+using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Controls;
 
 using Dalvetra.Models;
+using Dalvetra.Utilities;
 
 using Windows.Devices.Enumeration;
 using Windows.Devices.Bluetooth;
@@ -38,6 +40,8 @@ namespace Dalvetra.CustomControls
         public BluetoothDialogControl(string title, string msg, string aqsFilter, System.Action<DeviceInformation> callback)
         {
             InitializeComponent();
+            // A dialog shows only in a XamlRoot; it opens over the main window, as the message boxes do.
+            this.XamlRoot = MessageBoxUtil.XamlRoot;
             ResultCollection = new ObservableCollection<BluetoothDeviceInfo>();
             
             this.Title = title;
@@ -56,6 +60,7 @@ namespace Dalvetra.CustomControls
             // against.
             this.DataContext = this;
             this.onDone = callback;
+            StartWatcher(aqsFilter);
         }
         private void StartWatcher(string aqsFilter)
         {
@@ -65,20 +70,20 @@ namespace Dalvetra.CustomControls
             deviceWatcher = DeviceInformation.CreateWatcher(aqsFilter, requestedProperties, DeviceInformationKind.AssociationEndpoint);
             
             // Hook up handlers for the watcher events before starting the watcher            
-            handlerAdded = async (watcher, deviceInfo) =>
+            handlerAdded = (watcher, deviceInfo) =>
             {                                
                 // Watcher events arrive off the UI thread. Changes to the bound collection are
                 // marshalled to the dispatcher before they reach the ListView.
-                await this.Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Low, () =>
+                this.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
                 {
                     ResultCollection.Add(new BluetoothDeviceInfo(deviceInfo));
                 });
             };
             deviceWatcher.Added += handlerAdded;
 
-            handlerUpdated = async (watcher, deviceInfoUpdate) =>
+            handlerUpdated = (watcher, deviceInfoUpdate) =>
             {
-                await this.Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Low, () =>
+                this.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
                 {
                     // Matches by Id. The break means only the first entry with that Id is updated.
                     foreach (BluetoothDeviceInfo bleDeviceInfo in ResultCollection)
@@ -93,9 +98,9 @@ namespace Dalvetra.CustomControls
             };
             deviceWatcher.Updated += handlerUpdated;
 
-            handlerRemoved = async (watcher, deviceInfoUpdate) =>
+            handlerRemoved = (watcher, deviceInfoUpdate) =>
             {
-                await this.Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Low, () =>
+                this.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
                 {
                     foreach (BluetoothDeviceInfo bleDeviceInfo in ResultCollection)
                     {
@@ -113,9 +118,9 @@ namespace Dalvetra.CustomControls
 
             // Stopped fires once the stop has finished, so the dialog hides only after no further
             // watcher events can arrive.
-            handlerStopped = async (watcher, obj) =>
+            handlerStopped = (watcher, obj) =>
             {
-                await this.Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Low, () =>
+                this.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
                 {
                     this.Hide();
                 });                

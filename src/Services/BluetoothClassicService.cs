@@ -59,6 +59,10 @@ namespace Dalvetra.Services
             {
                 MessageBoxUtil.MessageBox("Bluetooth Pairing Status", "The Bluetooth device was successfully paired.");
             }
+            else
+            {
+                MessageBoxUtil.MessageBox("Bluetooth Pairing Status", "There was an error while pairing to the device.");
+            }
         }
 
         public async void PairDevice(string btName = "")
@@ -97,10 +101,8 @@ namespace Dalvetra.Services
             }
             catch (Exception ex)
             {
-                // do nothing
+                MessageBoxUtil.MessageBox("Bluetooth Pairing Status", "There was an error while pairing to the device.");
             }
-
-            MessageBoxUtil.MessageBox("Bluetooth Pairing Status", "There was an error while pairing to the device.");
         }
 
         private async void UnpairToDevice(DeviceInformation deviceInfo)
@@ -112,6 +114,10 @@ namespace Dalvetra.Services
             if (result.Status == DeviceUnpairingResultStatus.Unpaired)
             {
                 MessageBoxUtil.MessageBox("Bluetooth Unpairing Status", "The Bluetooth device was successfully unpaired.");
+            }
+            else
+            {
+                MessageBoxUtil.MessageBox("Bluetooth Unpairing Status", "There was an error while unpairing to the device.");
             }
         }
 
@@ -141,10 +147,8 @@ namespace Dalvetra.Services
             }
             catch (Exception ex)
             {
-                // do nothing
+                MessageBoxUtil.MessageBox("Bluetooth Unpairing Status", "There was an error while unpairing to the device.");
             }
-
-            MessageBoxUtil.MessageBox("Bluetooth Unpairing Status", "There was an error while unpairing to the device.");
         }
 
         /// <summary>

@@ -89,9 +89,9 @@ namespace Dalvetra.Services
                 {
                     timeout = (int)config.GetNamedNumber("timeout");
                 }
-                // RSSI is in dBm and usually negative, so a default of 0 filters out nearly all
-                // advertisements unless minRSSI is given.
-                BleMinRSSI = (config.ContainsKey("minRSSI")) ? (int)config.GetNamedNumber("minRSSI") : 0;
+                // RSSI is in dBm and usually negative; without minRSSI the minimum is the lowest
+                // value, so no advertisement is filtered out by its signal.
+                BleMinRSSI = (config.ContainsKey("minRSSI")) ? (int)config.GetNamedNumber("minRSSI") : int.MinValue;
                 string[] names = JsonArrayToStringArray(config.GetNamedArray("names"));
                 // Any change in names, services or characteristics marks the robot info as new,
                 // which discards the cached device so a reconnect cannot reuse a device found with

@@ -69,6 +69,11 @@ namespace Dalvetra.Utilities
         }
 
         /// <summary>
+        /// The main window's XamlRoot, for other dialogs that open over it.
+        /// </summary>
+        public static XamlRoot XamlRoot => mainWindow.Content.XamlRoot;
+
+        /// <summary>
         /// Function called when ContentDialog Closed event fires
         /// </summary>
         /// <param name="sender">Object that fired the event</param>
