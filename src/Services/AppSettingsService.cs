@@ -179,7 +179,8 @@ namespace Dalvetra.Services
 
         /// <summary>
         /// The first successful parse is kept for the life of the service. Later writes of
-        /// "remoteSettings", including downloads, do not refresh it.
+        /// "remoteSettings", including downloads, do not refresh it. Until a parse succeeds, each
+        /// call returns a new empty object, which lacks every field.
         /// </summary>
         public JsonObject CachedRemoteSettingsToJsonObj()
         {
@@ -191,7 +192,7 @@ namespace Dalvetra.Services
                 }
                 if (RemoteSettingsCache == null)
                 {
-                    return json;
+                    return new JsonObject();
                 }
             }
             return RemoteSettingsCache;

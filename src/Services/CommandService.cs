@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Windows.Foundation;
 using Microsoft.UI.Dispatching;
+using WinRT.Interop;
 
 namespace Dalvetra.Services
 {
@@ -59,10 +60,12 @@ namespace Dalvetra.Services
             try
             {
                 // The StoreContext is created once and cached on the settings service so later
-                // checks reuse it.
+                // checks reuse it. The update request shows UI, so the context is tied to the
+                // window first.
                 if (AppSettingsSrv.StoreContext == null)
                 {
                     AppSettingsSrv.StoreContext = StoreContext.GetDefault();
+                    InitializeWithWindow.Initialize(AppSettingsSrv.StoreContext, WindowNative.GetWindowHandle(window));
                 }
 
                 IReadOnlyList<StorePackageUpdate> updates = await AppSettingsSrv.StoreContext.GetAppAndOptionalStorePackageUpdatesAsync();

@@ -493,7 +493,7 @@ namespace Dalvetra.Services
         }
 
 
-        public async Task<(String startupJS, Microsoft.UI.Xaml.Visibility? bannerBarVisiblity, Microsoft.UI.Xaml.Visibility? tabToolbarVisiblity)> StartupJavaScript(string currentVersion, string appName, Boolean isAssignedAccessEnabled, Boolean isGkvSupported, Boolean goldkeySignIn10_3_3, Func<string, string> getSettings, Action<string, string> setSettings, Action<JsonObject> addEasySignInInfo, Func<string, JsonObject> findEasySignInInfo, Action<JsonObject> addLastUserInfo, Func<string, JsonObject> findLastUserInfo)
+        public async Task<(String startupJS, Microsoft.UI.Xaml.Visibility? bannerBarVisiblity, Microsoft.UI.Xaml.Visibility? tabToolbarVisiblity)> StartupJavaScript(string currentVersion, string appName, Boolean isAssignedAccessEnabled, Boolean isGkvSupported, Boolean goldkeySignIn10_3_3, Func<string, string> getSettings, Action<string, string> setSettings, Action<JsonObject> addEasySignInInfo, Func<string, JsonObject> findEasySignInInfo, Action<JsonObject> addLastUserInfo, Func<string, JsonObject> findLastUserInfo, Action<Microsoft.UI.Xaml.Visibility> setBannerBarVisiblity, Action<Microsoft.UI.Xaml.Visibility> setTabToolbarVisiblity)
         {
             if (startupJS != "")
             {
@@ -505,11 +505,11 @@ namespace Dalvetra.Services
                 isAssignedAccessEnabled ? "true" : "false", isGkvSupported ? "true" : "false", appName, currentVersion, goldkeySignIn10_3_3 ? "true" : "false");
             startupJS += AddJSFunction("app.assignedAccessBar", jsonObjFromReact =>
             {
-                bannerBarVisiblity = jsonObjFromReact.GetNamedBoolean("p1") ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+                setBannerBarVisiblity(jsonObjFromReact.GetNamedBoolean("p1") ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed);
             });
             startupJS += AddJSFunction("app.navigationBar", jsonObjFromReact =>
             {
-                tabToolbarVisiblity = jsonObjFromReact.GetNamedBoolean("p1") ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+                setTabToolbarVisiblity(jsonObjFromReact.GetNamedBoolean("p1") ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed);
             });
             startupJS += AddJSFunction("app.requestAppStoreReview", async jsonObjFromReact =>
             {
