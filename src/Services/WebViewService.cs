@@ -493,14 +493,12 @@ namespace Dalvetra.Services
         }
 
 
-        public async Task<(String startupJS, Microsoft.UI.Xaml.Visibility? bannerBarVisiblity, Microsoft.UI.Xaml.Visibility? tabToolbarVisiblity)> StartupJavaScript(string currentVersion, string appName, Boolean isAssignedAccessEnabled, Boolean isGkvSupported, Boolean goldkeySignIn10_3_3, Func<string, string> getSettings, Action<string, string> setSettings, Action<JsonObject> addEasySignInInfo, Func<string, JsonObject> findEasySignInInfo, Action<JsonObject> addLastUserInfo, Func<string, JsonObject> findLastUserInfo, Action<Microsoft.UI.Xaml.Visibility> setBannerBarVisiblity, Action<Microsoft.UI.Xaml.Visibility> setTabToolbarVisiblity)
+        public async Task<String> StartupJavaScript(string currentVersion, string appName, Boolean isAssignedAccessEnabled, Boolean isGkvSupported, Boolean goldkeySignIn10_3_3, Func<string, string> getSettings, Action<string, string> setSettings, Action<JsonObject> addEasySignInInfo, Func<string, JsonObject> findEasySignInInfo, Action<JsonObject> addLastUserInfo, Func<string, JsonObject> findLastUserInfo, Action<Microsoft.UI.Xaml.Visibility> setBannerBarVisiblity, Action<Microsoft.UI.Xaml.Visibility> setTabToolbarVisiblity)
         {
             if (startupJS != "")
             {
-                return (startupJS, null, null);
+                return startupJS;
             }
-            Microsoft.UI.Xaml.Visibility? bannerBarVisiblity = null;
-            Microsoft.UI.Xaml.Visibility? tabToolbarVisiblity = null;
             startupJS += String.Format("window.app={{assignedAccess:{0}, gkvSupported:{1}, name:'{2}', version:'{3}', goldkeySignin:{4}, os:'Windows'}};",
                 isAssignedAccessEnabled ? "true" : "false", isGkvSupported ? "true" : "false", appName, currentVersion, goldkeySignIn10_3_3 ? "true" : "false");
             startupJS += AddJSFunction("app.assignedAccessBar", jsonObjFromReact =>
@@ -581,7 +579,7 @@ namespace Dalvetra.Services
                 "serialPort.read=function(onDone){ serialPort.onRead=onDone; window.external.notify(JSON.stringify({func:'read'})); };" +
                 "serialPort.write=function(buf,onDone){ serialPort.onWrite=onDone; window.external.notify(JSON.stringify({func:'write', buf:buf})); };";
             await Task.CompletedTask;
-            return (startupJS, bannerBarVisiblity, tabToolbarVisiblity);
+            return startupJS;
         }
     }
 }

@@ -644,7 +644,7 @@ namespace Dalvetra.ViewModels
 
         private async Task<string> WebView2_StartupJavaScript()
         {
-            (string startupJavaScriptMessage, Visibility? progressItemVisible, Visibility? tabHeaderVisibility) = await WebViewSrv.StartupJavaScript(AppSettingsSrv.AppVersion, AppSettingsSrv.AppName, AppSettingsSrv.IsAssignedAccessEnabled(), AppSettingsSrv.IsGkvSupported, AppSettingsSrv.SylazaSignIn10_3_3, AppSettingsSrv.GetSettings, AppSettingsSrv.SetSettings, EasyStudentSrv.AddEasySignInInfoAsync, EasyStudentSrv.FindEasySignInInfoAsync, EasyStudentSrv.AddLastUserSignInInfoAsync, EasyStudentSrv.FindLastSignedUserAsync, visibility => BannerBarVisiblity = visibility, visibility => TabToolbarVisiblity = visibility);
+            string startupJavaScriptMessage = await WebViewSrv.StartupJavaScript(AppSettingsSrv.AppVersion, AppSettingsSrv.AppName, AppSettingsSrv.IsAssignedAccessEnabled(), AppSettingsSrv.IsGkvSupported, AppSettingsSrv.SylazaSignIn10_3_3, AppSettingsSrv.GetSettings, AppSettingsSrv.SetSettings, EasyStudentSrv.AddEasySignInInfoAsync, EasyStudentSrv.FindEasySignInInfoAsync, EasyStudentSrv.AddLastUserSignInInfoAsync, EasyStudentSrv.FindLastSignedUserAsync, visibility => BannerBarVisiblity = visibility, visibility => TabToolbarVisiblity = visibility);
             string toReturn = @"window.external={notify:function(str){ window.chrome.webview.postMessage(str); console.log(""Message sent to WinUI3: "" + str); }};
                 document.addEventListener('dragstart', function(e) {
                     e.preventDefault();
@@ -653,14 +653,6 @@ namespace Dalvetra.ViewModels
                     e.preventDefault();
                 });
             " + startupJavaScriptMessage;
-            if (progressItemVisible != null)
-            {
-                BannerBarVisiblity = (Visibility) progressItemVisible;
-            }
-            if (tabHeaderVisibility != null)
-            {
-                TabToolbarVisiblity = (Visibility) tabHeaderVisibility;
-            }
             return toReturn;
         }
 
