@@ -18,7 +18,8 @@ namespace Dalvetra.Utilities
         /// </summary>
         private static ContentDialog contentDialog;
         /// <summary>
-        /// Set just before ShowAsync and cleared in ContentDialog_Closed; while true, new requests
+        /// Set just before ShowAsync, and kept set in ContentDialog_Closed while a queued message box
+        /// is shown next; cleared when the dialog closes or fails to show. While true, new requests
         /// are queued instead of shown.
         /// </summary>
         private static bool isContentDialogOpen;
@@ -87,8 +88,8 @@ namespace Dalvetra.Utilities
             contentDialog.Content = "";
             contentDialog.PrimaryButtonText = primaryTextDefault;
             contentDialog.SecondaryButtonText = secondaryTextDefault;
-            // Cleared before the callback runs, so a MessageBox call made from inside the callback
-            // is shown directly rather than queued.
+            // Cleared before the callback runs, so when no queued message box follows, a MessageBox
+            // call made from inside the callback is shown rather than queued.
             isContentDialogOpen = false;
 
             // Call On user selection callback
@@ -108,9 +109,26 @@ namespace Dalvetra.Utilities
                 string messageBoxContent = contentQueue.Dequeue();
                 string primaryText = primaryTextQueue.Dequeue();
                 string secondaryText = secondaryTextQueue.Dequeue();
-                // Goes back through the dispatcher, which queues the shown dialog's callback
-                // again; the first pending callback stays at the head and is used.
-                MessageBox(messageBoxTitle, messageBoxContent, primaryText, secondaryText);
+                // Shown from here with the open flag set at once, so a request that reaches the
+                // dispatcher first is queued behind it, and the callback at the head stays this
+                // message box's.
+                contentDialog.Title = messageBoxTitle;
+                contentDialog.Content = messageBoxContent;
+                contentDialog.PrimaryButtonText = primaryText;
+                contentDialog.SecondaryButtonText = secondaryText;
+                isContentDialogOpen = true;
+                mainWindow.Content.DispatcherQueue.TryEnqueue(async () =>
+                {
+                    try
+                    {
+                        await contentDialog.ShowAsync();
+                    }
+                    catch (Exception)
+                    {
+                        isContentDialogOpen = false;
+                        onUserSelectionQueue.Dequeue()(ContentDialogResult.None);
+                    }
+                });
             }
         }
 
@@ -150,8 +168,8 @@ namespace Dalvetra.Utilities
                             contentDialog.Content = content;
                             contentDialog.PrimaryButtonText = primaryTextDefault;
                             contentDialog.SecondaryButtonText = secondaryTextDefault;
-                            // If the queue is non-empty, a callback for this dialog was queued
-                            // earlier (a queued request now being shown), so none is added.
+                            // Queued message boxes are shown from ContentDialog_Closed, so the
+                            // queue is empty here and this dialog's callback goes to its head.
                             if (onUserSelectionQueue.Count == 0)
                                 onUserSelectionQueue.Enqueue((dummyResult) => { });
                             isContentDialogOpen = true;
@@ -162,7 +180,14 @@ namespace Dalvetra.Utilities
                     }
                     catch (Exception)
                     {
-
+                        // Showing failed, for example while another dialog is open: the flag is
+                        // cleared so later message boxes are not queued forever, and the
+                        // callback gets None.
+                        if (isContentDialogOpen)
+                        {
+                            isContentDialogOpen = false;
+                            onUserSelectionQueue.Dequeue()(ContentDialogResult.None);
+                        }
                     }
                 });
             }
@@ -214,7 +239,12 @@ namespace Dalvetra.Utilities
                     }
                     catch (Exception)
                     {
-
+                        // Cleared as in the two-argument overload.
+                        if (isContentDialogOpen)
+                        {
+                            isContentDialogOpen = false;
+                            onUserSelectionQueue.Dequeue()(ContentDialogResult.None);
+                        }
                     }
                 });
             }
@@ -263,7 +293,12 @@ namespace Dalvetra.Utilities
                     }
                     catch (Exception)
                     {
-
+                        // Cleared as in the two-argument overload.
+                        if (isContentDialogOpen)
+                        {
+                            isContentDialogOpen = false;
+                            onUserSelectionQueue.Dequeue()(ContentDialogResult.None);
+                        }
                     }
                 });
             }
@@ -314,7 +349,12 @@ namespace Dalvetra.Utilities
                     }
                     catch (Exception)
                     {
-
+                        // Cleared as in the two-argument overload.
+                        if (isContentDialogOpen)
+                        {
+                            isContentDialogOpen = false;
+                            onUserSelectionQueue.Dequeue()(ContentDialogResult.None);
+                        }
                     }
                 });
             }

@@ -18,6 +18,7 @@ using Windows.Graphics;
 using Windows.Networking.Connectivity;
 using Windows.UI.ViewManagement;
 using Dalvetra.Services;
+using Dalvetra.Utilities;
 using Microsoft.Web.WebView2.Core;
 using SylaVex.Services;
 
@@ -501,20 +502,21 @@ namespace Dalvetra.ViewModels
         }
 
 
-        private void OpenGkvLink(string uri)
+        private async void OpenGkvLink(string uri)
         {
             try
             {
                 string exePath = System.IO.Path.Combine(AppContext.BaseDirectory, "SylaZaUwp\\SylaZaVault.exe");
-                Process myProcess = new Process
+                using Process myProcess = new Process
                 {
                     StartInfo = { FileName = exePath, ArgumentList = { uri }, UseShellExecute = false, CreateNoWindow = false }
                 };
                 myProcess.Start();
-                myProcess.WaitForExit();
+                await myProcess.WaitForExitAsync();
             }
             catch (Exception)
             {
+                MessageBoxUtil.MessageBox("Open Link", "There was an error while opening the link.");
             }
         }
 
@@ -549,7 +551,7 @@ namespace Dalvetra.ViewModels
                 }
                 else
                 {
-                    if (domStr.Length == uriStr.Length)
+                    if (domStr.Length < uriStr.Length)
                     {
                         domStr = "." + domStr;
                     }
@@ -594,7 +596,7 @@ namespace Dalvetra.ViewModels
                 }
                 else
                 {
-                    if (domStr.Length == uriStr.Length)
+                    if (domStr.Length < uriStr.Length)
                     {
                         domStr = "." + domStr;
                     }
