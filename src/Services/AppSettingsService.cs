@@ -155,8 +155,8 @@ namespace Dalvetra.Services
         {
             try
             {
-                var httpClient = new Windows.Web.Http.HttpClient();
-                var response = await httpClient.GetAsync(new Uri(SettingsURL));
+                using var httpClient = new Windows.Web.Http.HttpClient();
+                using var response = await httpClient.GetAsync(new Uri(SettingsURL));
 
                 if (response.IsSuccessStatusCode)
                 {

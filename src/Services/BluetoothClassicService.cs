@@ -181,6 +181,7 @@ namespace Dalvetra.Services
                 return;
             }
 
+            bool connectReported = false;
             try
             {
 #pragma warning disable CA1416 // This call site is reachable on all platforms. 'DeviceInformation.FindAllAsync(string)' is unsupported on: 'ios', 'maccatalyst', 'tvos'
@@ -241,6 +242,7 @@ namespace Dalvetra.Services
 
                 // if ve made it this far, we should be good?
                 onDone(true);
+                connectReported = true;
 
 
                 DataReader reader = new DataReader(SppSocket.InputStream);
@@ -261,7 +263,11 @@ namespace Dalvetra.Services
             }
             catch
             {
-                onDone(false);
+                // Once the connect was reported, a closed socket only ends the read loop.
+                if (!connectReported)
+                {
+                    onDone(false);
+                }
             }
         }
 

@@ -134,6 +134,7 @@ namespace Dalvetra.Services
                 }
                 if (isNewJSRobotInfo || !BleReconnect)
                 {
+                    this.BleDevice?.Dispose();
                     this.BleDevice = null;
                 }
                 if (BleReconnect)
@@ -316,6 +317,7 @@ namespace Dalvetra.Services
                     // from starting overlapping attempts; the handler is re-added only if the
                     // connect fails, so scanning resumes.
                     watcher.Received -= OnAdvertisementReceived;
+                    this.BleDevice?.Dispose();
                     this.BleDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(eventArgs.BluetoothAddress);
                     if (await instance.BleConnectDevice())
                     {
@@ -407,7 +409,9 @@ namespace Dalvetra.Services
             catch (Exception e)
             {
             }
-            // Any failure clears the cached device, so a later reconnect must scan again.
+            // Any failure releases and clears the cached device, so a later reconnect must scan
+            // again.
+            this.BleDevice?.Dispose();
             this.BleDevice = null;
             return false;
         }
@@ -439,9 +443,9 @@ namespace Dalvetra.Services
                 {
                     return;
                 }
-                BleAdvertiseWatcher.Stop();
                 BleAdvertiseWatcher.Received -= OnAdvertisementReceived;
                 BleAdvertiseWatcher.Stopped -= OnAdvertisementWatcherStopped;
+                BleAdvertiseWatcher.Stop();
                 BleAdvertiseWatcher = null;
             }
             catch (Exception e)

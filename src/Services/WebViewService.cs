@@ -325,7 +325,12 @@ namespace Dalvetra.Services
             {
             }
 
-
+            // When nothing was queued, for example before the web view is set, the script is not
+            // run and the result is "", as for a missing web view above.
+            if (!b)
+            {
+                taskCompletionSource.SetResult(javaScriptOutput);
+            }
 
             await taskCompletionSource.Task;
 
@@ -395,6 +400,7 @@ namespace Dalvetra.Services
             }
             catch (Exception)
             {
+                return false;
             }
             return true;
         }
@@ -414,14 +420,17 @@ namespace Dalvetra.Services
                     if (contentDialogResult == ContentDialogResult.Primary)
                     {
                         await DalvetraWebView2.CoreWebView2.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Camera, args.Uri, CoreWebView2PermissionState.Allow);
+                        args.State = CoreWebView2PermissionState.Allow;
                     }
                     else
                     {
                         await DalvetraWebView2.CoreWebView2.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Camera, args.Uri, CoreWebView2PermissionState.Deny);
+                        args.State = CoreWebView2PermissionState.Deny;
                     }
 
-                    permissionDeferral.Complete();
+                    // The answer is set on the request before the deferral completes it.
                     args.Handled = true;
+                    permissionDeferral.Complete();
                     await DalvetraWebView2.CoreWebView2.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Camera, args.Uri, CoreWebView2PermissionState.Default);
                 });
             }
@@ -432,14 +441,17 @@ namespace Dalvetra.Services
                     if (contentDialogResult == ContentDialogResult.Primary)
                     {
                         await DalvetraWebView2.CoreWebView2.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Microphone, args.Uri, CoreWebView2PermissionState.Allow);
+                        args.State = CoreWebView2PermissionState.Allow;
                     }
                     else
                     {
                         await DalvetraWebView2.CoreWebView2.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Microphone, args.Uri, CoreWebView2PermissionState.Deny);
+                        args.State = CoreWebView2PermissionState.Deny;
                     }
 
-                    permissionDeferral.Complete();
+                    // The answer is set on the request before the deferral completes it.
                     args.Handled = true;
+                    permissionDeferral.Complete();
                     await DalvetraWebView2.CoreWebView2.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Microphone, args.Uri, CoreWebView2PermissionState.Default);
                 });
             }
