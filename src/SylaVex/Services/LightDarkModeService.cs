@@ -55,7 +55,7 @@ namespace SylaVex.Services
         }
 
 
-        public void FontIconContent_ActualThemeChanged(FrameworkElement sender, object args)
+        public void ArrowImageIcon_ActualThemeChanged(FrameworkElement sender, object args)
         {
             // Only Light and Dark are handled; for any other ActualTheme the existing Source is
             // kept unchanged.
@@ -76,7 +76,7 @@ namespace SylaVex.Services
         }
 
 
-        public void FontIconContent_Loaded(object sender, RoutedEventArgs e)
+        public void ArrowImageIcon_Loaded(object sender, RoutedEventArgs e)
         {
             if ((sender as ImageIcon).ActualTheme == ElementTheme.Light)
             {
@@ -174,14 +174,12 @@ namespace SylaVex.Services
         }
         public void DotsImageIcon_ActualThemeChanged(FrameworkElement sender, object args)
         {
-            // Unlike the other theme handlers, this one reads ActualTheme through the cast, so a
-            // non-ImageIcon sender fails here, earlier.
-            if ((sender as ImageIcon).ActualTheme == ElementTheme.Light)
+            if (sender.ActualTheme == ElementTheme.Light)
             {
                 var img = new BitmapImage(new Uri(ChromeDotsLightModePath));
                 (sender as ImageIcon).Source = img;
             }
-            else if ((sender as ImageIcon).ActualTheme == ElementTheme.Dark)
+            else if (sender.ActualTheme == ElementTheme.Dark)
             {
                 var img = new BitmapImage(new Uri(ChromeDotsDarkModePath));
                 (sender as ImageIcon).Source = img;
