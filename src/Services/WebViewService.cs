@@ -178,9 +178,6 @@ namespace Dalvetra.Services
         {
             if (homeUrl != "")
             {
-                var webViewHome = DalvetraWebView2.Source.ToString();
-                var noParamsHomeUrl = homeUrl.Substring(0, homeUrl.Length - 1);
-
                 bool shouldUseHomeApi = ShouldUseWindowDotHomeApi();
 
                 if (shouldUseHomeApi)
@@ -250,7 +247,7 @@ namespace Dalvetra.Services
             TypedEventHandler<CoreWebView2, CoreWebView2NewWindowRequestedEventArgs> CoreWebView2_NewWindowRequested,
             TypedEventHandler<CoreWebView2, Object> CoreWebView2_WindowCloseRequested,
             TypedEventHandler<CoreWebView2, CoreWebView2SourceChangedEventArgs> CoreWebView2_SourceChanged,
-            TypedEventHandler<WebView2, CoreWebView2WebMessageReceivedEventArgs> WebView2WebMessagedReceived
+            TypedEventHandler<WebView2, CoreWebView2WebMessageReceivedEventArgs> WebView2WebMessageReceived
             )
         {
             if (DalvetraWebView2 != null)
@@ -260,7 +257,7 @@ namespace Dalvetra.Services
                 DalvetraWebView2.CoreWebView2.NavigationCompleted += CoreWebView2_NavigationCompleted;
                 DalvetraWebView2.CoreWebView2.NewWindowRequested += CoreWebView2_NewWindowRequested;
                 DalvetraWebView2.CoreWebView2.SourceChanged += CoreWebView2_SourceChanged;
-                DalvetraWebView2.WebMessageReceived += WebView2WebMessagedReceived;
+                DalvetraWebView2.WebMessageReceived += WebView2WebMessageReceived;
                 DalvetraWebView2.CoreWebView2.WindowCloseRequested += CoreWebView2_WindowCloseRequested;
                 DalvetraWebView2.CoreWebView2.IsDefaultDownloadDialogOpenChanged += CoreWebView2_IsDefaultDownloadDialogOpenChanged;
             }
@@ -268,10 +265,10 @@ namespace Dalvetra.Services
         public void DisposeWebView2()
         {
             DalvetraWebView2.CoreWebView2.PermissionRequested -= CoreWebView2_PermissionRequested;
-            DalvetraWebView2.WebMessageReceived -= WebView2WebMessagedReceived;
+            DalvetraWebView2.WebMessageReceived -= WebView2WebMessageReceived;
         }
 
-        public void WebView2WebMessagedReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
+        public void WebView2WebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
             JsonObject jsonObj;
             if (!JsonObject.TryParse(e.TryGetWebMessageAsString(), out jsonObj)) return;
@@ -293,10 +290,10 @@ namespace Dalvetra.Services
         {
             var taskCompletionSource = new TaskCompletionSource<String>();
             String javaScriptOutput = "";
-            var b = false;
+            var isQueued = false;
             try
             {
-                b = DalvetraWebView2.DispatcherQueue.TryEnqueue(async () =>
+                isQueued = DalvetraWebView2.DispatcherQueue.TryEnqueue(async () =>
                 {
                     try
                     {
@@ -327,7 +324,7 @@ namespace Dalvetra.Services
 
             // When nothing was queued, for example before the web view is set, the script is not
             // run and the result is "", as for a missing web view above.
-            if (!b)
+            if (!isQueued)
             {
                 taskCompletionSource.SetResult(javaScriptOutput);
             }
@@ -339,12 +336,12 @@ namespace Dalvetra.Services
 
         public async Task<Boolean> WebView2PrintToPdfAsync(string filePath, CoreWebView2PrintSettings printSetting)
         {
-            var b = false;
+            var isPrinted = false;
             if (DalvetraWebView2 != null)
             {
-                b = await DalvetraWebView2.CoreWebView2.PrintToPdfAsync(filePath, printSetting);
+                isPrinted = await DalvetraWebView2.CoreWebView2.PrintToPdfAsync(filePath, printSetting);
             }
-            return b;
+            return isPrinted;
         }
 
 
@@ -472,8 +469,6 @@ namespace Dalvetra.Services
         {
             sender.DefaultDownloadDialogCornerAlignment = CoreWebView2DefaultDownloadDialogCornerAlignment.BottomLeft;
             sender.DefaultDownloadDialogCornerAlignment = CoreWebView2DefaultDownloadDialogCornerAlignment.TopRight;
-
-            var isDefaultDownloadDialogOpen = sender.IsDefaultDownloadDialogOpen;
         }
 
 

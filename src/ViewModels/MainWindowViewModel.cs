@@ -730,7 +730,7 @@ namespace Dalvetra.ViewModels
         public async Task WebView2InitializedCommand()
         {
             await WebViewSrv.SetCoreWebView2Settings();
-            WebViewSrv.AttachCoreWebView2EventHandlers(WebViewSrv.CoreWebView2_PermissionRequested, CoreWebView2_NavigationStarting, CoreWebView2_NavigationCompleted, CoreWebView2_NewWindowRequested, CoreWebView2_WindowCloseRequested, CoreWebView2_SourceChanged, WebView2WebMessagedReceived);
+            WebViewSrv.AttachCoreWebView2EventHandlers(WebViewSrv.CoreWebView2_PermissionRequested, CoreWebView2_NavigationStarting, CoreWebView2_NavigationCompleted, CoreWebView2_NewWindowRequested, CoreWebView2_WindowCloseRequested, CoreWebView2_SourceChanged, WebView2WebMessageReceived);
 
             string toExecuteOnDocumentCreated = await WebView2_StartupJavaScript();
 
@@ -839,7 +839,7 @@ namespace Dalvetra.ViewModels
             AppWindowSrv.SetRegionsForCustomTitleBar();
         }
 
-        public async void WebView2WebMessagedReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
+        public async void WebView2WebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
             try
             {
