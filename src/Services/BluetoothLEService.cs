@@ -101,15 +101,15 @@ namespace Dalvetra.Services
                     isNewJSRobotInfo = true;
                 }
                 BleNames = names;
-                string[] servicceStrs = JsonArrayToStringArray(config.GetNamedArray("services"));
+                string[] serviceStrs = JsonArrayToStringArray(config.GetNamedArray("services"));
                 var oldUUIDs = BleServiceUUIDs;
-                BleServiceUUIDs = new Guid[servicceStrs.Length];
-                for (int i = 0; i < servicceStrs.Length; i++)
+                BleServiceUUIDs = new Guid[serviceStrs.Length];
+                for (int i = 0; i < serviceStrs.Length; i++)
                 {
                     // Each entry is a 16-bit short id in hex, such as "ffe0", expanded to the full
                     // Bluetooth base UUID. Values over ffff or non-hex text throw and fail the
                     // connect.
-                    BleServiceUUIDs[i] = BluetoothUuidHelper.FromShortId(Convert.ToUInt16(servicceStrs[i], 16));
+                    BleServiceUUIDs[i] = BluetoothUuidHelper.FromShortId(Convert.ToUInt16(serviceStrs[i], 16));
                 }
                 if (!oldUUIDs.SequenceEqual(BleServiceUUIDs))
                 {
@@ -296,7 +296,6 @@ namespace Dalvetra.Services
             }
             foreach (string name in BleNames)
             {
-                BluetoothLEService instance = this;
                 // Names match case-insensitively, and only when the signal is at least BleMinRSSI.
                 if (String.Equals(deviceName, name, StringComparison.OrdinalIgnoreCase) && rssi >= BleMinRSSI)
                 {
@@ -307,11 +306,11 @@ namespace Dalvetra.Services
                     int lastConnectCount = ++BleConnectCount;
                     Task.Delay(10000).ContinueWith(t =>
                     {
-                        if (instance.BleConnectCount != lastConnectCount)
+                        if (BleConnectCount != lastConnectCount)
                         {
                             return;
                         }
-                        instance.ConnectBLEFailed(true);
+                        ConnectBLEFailed(true);
                     });
                     // Unsubscribing while the awaited connect runs keeps further advertisements
                     // from starting overlapping attempts; the handler is re-added only if the
@@ -319,7 +318,7 @@ namespace Dalvetra.Services
                     watcher.Received -= OnAdvertisementReceived;
                     this.BleDevice?.Dispose();
                     this.BleDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(eventArgs.BluetoothAddress);
-                    if (await instance.BleConnectDevice())
+                    if (await BleConnectDevice())
                     {
                         return;
                     }

@@ -142,10 +142,10 @@ namespace Dalvetra.Services
 
             // GetForCurrentView may return null, so the unlock request is made only when a host
             // exists.
-            var protector = Windows.ApplicationModel.LockScreen.LockApplicationHost.GetForCurrentView();
-            if (protector != null)
+            var lockHost = Windows.ApplicationModel.LockScreen.LockApplicationHost.GetForCurrentView();
+            if (lockHost != null)
             {
-                protector.RequestUnlock();
+                lockHost.RequestUnlock();
             }
         }
 
