@@ -125,10 +125,22 @@ namespace Dalvetra.Utilities
                     }
                     catch (Exception)
                     {
-                        isContentDialogOpen = false;
-                        onUserSelectionQueue.Dequeue()(ContentDialogResult.None);
+                        AnswerFailedShow();
                     }
                 });
+            }
+        }
+
+        /// <summary>
+        /// Showing failed, for example while another dialog is open: the flag is cleared so later
+        /// message boxes are not queued forever, and the dialog's callback gets None.
+        /// </summary>
+        private static void AnswerFailedShow()
+        {
+            if (isContentDialogOpen)
+            {
+                isContentDialogOpen = false;
+                onUserSelectionQueue.Dequeue()(ContentDialogResult.None);
             }
         }
 
@@ -180,14 +192,7 @@ namespace Dalvetra.Utilities
                     }
                     catch (Exception)
                     {
-                        // Showing failed, for example while another dialog is open: the flag is
-                        // cleared so later message boxes are not queued forever, and the
-                        // callback gets None.
-                        if (isContentDialogOpen)
-                        {
-                            isContentDialogOpen = false;
-                            onUserSelectionQueue.Dequeue()(ContentDialogResult.None);
-                        }
+                        AnswerFailedShow();
                     }
                 });
             }
@@ -239,12 +244,7 @@ namespace Dalvetra.Utilities
                     }
                     catch (Exception)
                     {
-                        // Cleared as in the two-argument overload.
-                        if (isContentDialogOpen)
-                        {
-                            isContentDialogOpen = false;
-                            onUserSelectionQueue.Dequeue()(ContentDialogResult.None);
-                        }
+                        AnswerFailedShow();
                     }
                 });
             }
@@ -293,12 +293,7 @@ namespace Dalvetra.Utilities
                     }
                     catch (Exception)
                     {
-                        // Cleared as in the two-argument overload.
-                        if (isContentDialogOpen)
-                        {
-                            isContentDialogOpen = false;
-                            onUserSelectionQueue.Dequeue()(ContentDialogResult.None);
-                        }
+                        AnswerFailedShow();
                     }
                 });
             }
@@ -349,12 +344,7 @@ namespace Dalvetra.Utilities
                     }
                     catch (Exception)
                     {
-                        // Cleared as in the two-argument overload.
-                        if (isContentDialogOpen)
-                        {
-                            isContentDialogOpen = false;
-                            onUserSelectionQueue.Dequeue()(ContentDialogResult.None);
-                        }
+                        AnswerFailedShow();
                     }
                 });
             }
